@@ -220,7 +220,8 @@ namespace EFMigrationOptimizer
             services.AddScoped<MigrationScriptBuilder>();
             services.AddScoped<OptimizedSqlServerMigrationsSqlGenerator>();
 
-            var serviceProvider = services.BuildServiceProvider();
+            // Disposing the provider on return flushes the console logger's queue
+            using var serviceProvider = services.BuildServiceProvider();
             var logger = serviceProvider.GetRequiredService<ILogger<Program>>();
 
             try
