@@ -129,7 +129,7 @@ public class MigrationScriptBuilder
             }
 
             // Generate optimized script
-            var script = await GenerateOptimizedScriptAsync(context, batches, filteredMigrations, options, migrator);
+            var script = await GenerateOptimizedScriptAsync(context, batches, filteredMigrations, options, migrator, allMigrations);
             
             // Calculate performance metrics
             var optimizationBenefit = _batcher.CalculateOptimizationBenefit(filteredMigrations.Count, batches.Count);
@@ -200,7 +200,8 @@ public class MigrationScriptBuilder
         List<MigrationBatch> batches, 
         List<MigrationInfo> migrations, 
         BatchedMigrationOptions options,
-        IMigrator migrator)
+        IMigrator migrator,
+        List<MigrationInfo> allMigrations)
     {
         var script = new StringBuilder();
         
@@ -261,7 +262,7 @@ public class MigrationScriptBuilder
             var batch = batches[i];
             var isLastBatch = i == batches.Count - 1;
             
-            var batchResult = GenerateBatchSql(batch, migrations, migrator, options, isLastBatch);
+            var batchResult = GenerateBatchSql(batch, allMigrations, migrator, options, isLastBatch);
             batchResults.Add(batchResult);
             
             // Report progress if enabled
@@ -573,7 +574,8 @@ public class MigrationScriptBuilder
             
             // Generate NORMAL SQL for first migration (non-idempotent)
             // This is safe because we verified it doesn't exist
-            var firstMigrationSql = GenerateMigrationSql(firstMigrationInBatch, migrator, options, null);
+            var firstMigrationSql = GenerateMigrationSql(firstMigrationInBatch, migrator, options,
+                allMigrationsSorted.TakeWhile(m => m.Id != firstMigrationInBatch.Id).LastOrDefault()?.Id);
             var cleanedFirstSql = CleanMigrationSql(firstMigrationSql);
             
             // Add first migration with proper indentation
