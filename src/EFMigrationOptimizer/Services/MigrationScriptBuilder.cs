@@ -94,7 +94,7 @@ public class MigrationScriptBuilder
             // Generate SQL for each migration in order with proper analysis separation
             _logger.LogInformation("Analyzing migrations for batch separation requirements...");
             var migrationsWithAnalysis = new List<(MigrationInfo Migration, bool RequiresBatchSeparation)>();
-            string? previousMigrationId = null;
+            string? previousMigrationId = allMigrations.TakeWhile(m => m.Id != filteredMigrations[0].Id).LastOrDefault()?.Id;
             
             foreach (var migration in filteredMigrations)
             {
