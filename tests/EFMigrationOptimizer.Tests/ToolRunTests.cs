@@ -45,6 +45,12 @@ public class ToolRunTests
         return (exitCode, log, File.Exists(output) ? File.ReadAllText(output) : string.Empty);
     }
 
+    /// <summary>
+    /// The run with default options on ShopContext, shared by the tests that read it.
+    /// </summary>
+    private static readonly Lazy<(int ExitCode, string Log, string Script)> DefaultShopRun =
+        new(() => RunScript("-a", SampleAssembly, "--context", "ShopContext"));
+
     private static string Batch(string script, int number)
     {
         var start = script.IndexOf($"-- ========== BATCH {number} START", StringComparison.Ordinal);
@@ -56,7 +62,7 @@ public class ToolRunTests
     [Fact]
     public void AssemblyRunWritesGuardedBatchesIntoANewFolder()
     {
-        var (exitCode, log, script) = RunScript("-a", SampleAssembly, "--context", "ShopContext");
+        var (exitCode, log, script) = DefaultShopRun.Value;
 
         Assert.Equal(0, exitCode);
         Assert.Contains("Created output directory", log);
@@ -178,7 +184,7 @@ public class ToolRunTests
     [Fact]
     public void ScriptOptionsShapeTheScriptAndTheLog()
     {
-        var (_, _, idempotent) = RunScript("-a", SampleAssembly, "-c", "ShopContext");
+        var idempotent = DefaultShopRun.Value.Script;
         var (exitCode, log, script) = RunScript("-a", SampleAssembly, "-c", "ShopContext",
             "--idempotent", "false", "--no-transactions", "--sqlcmd", "-t", "--progress");
 
@@ -209,7 +215,7 @@ public class ToolRunTests
     [Fact]
     public void ValidationWarningsAreLoggedWithTheScript()
     {
-        var (exitCode, log, _) = RunScript("-a", SampleAssembly, "-c", "ShopContext");
+        var (exitCode, log, _) = DefaultShopRun.Value;
 
         Assert.Equal(0, exitCode);
         Assert.Contains("Potential duplicate variable declarations found: @ErrorMessage", log);
