@@ -89,9 +89,10 @@ public class ToolRunTests
     [Fact]
     public void ProjectIsBuiltAndTheStartupProjectsFactoryIsUsed()
     {
-        var (exitCode, log, script) = RunScript("-p", SampleProject, "-s", StartupProject, "-c", "AuditContext");
+        var (exitCode, log, script) = RunScript("-p", SampleProject, "-s", StartupProject, "-c", "AuditContext", "--verbose");
 
         Assert.Equal(0, exitCode);
+        Assert.Contains($"Found assembly: {Path.Combine(TestsDirectory, "SampleShop.Startup", "bin")}", log);
         Assert.Contains("Building project: SampleShop.csproj", log);
         Assert.Contains("Building project: SampleShop.Startup.csproj", log);
         Assert.Contains("Using design-time factory: SampleShop.Startup.AuditContextFactory", log);

@@ -129,7 +129,7 @@ public class ProjectDiscoveryService
             var startInfo = new ProcessStartInfo
             {
                 FileName = "dotnet",
-                ArgumentList = { "build", projectPath, "--no-restore", "--verbosity", "quiet", "--property:GenerateFullPaths=true" },
+                ArgumentList = { "build", projectPath, "--no-restore", "--verbosity", "minimal", "--property:GenerateFullPaths=true" },
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -150,11 +150,11 @@ public class ProjectDiscoveryService
 
             // Parse build output to find the assembly path
             var output = await outputTask;
-            var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
             foreach (var line in lines)
             {
-                if (line.Contains("->") && line.EndsWith(".dll"))
+                if (line.StartsWith($"{Path.GetFileNameWithoutExtension(projectPath)} ->") && line.EndsWith(".dll"))
                 {
                     var parts = line.Split("->");
                     if (parts.Length > 1)
