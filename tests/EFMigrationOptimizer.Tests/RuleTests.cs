@@ -80,6 +80,19 @@ public class RuleTests
         Assert.DoesNotContain("-- ERROR", result.Script);
     }
 
+    [Fact]
+    public async Task AMigrationWhoseSqlCannotBeGeneratedFailsTheRun()
+    {
+        var result = await CreateScriptBuilder().BuildOptimizedScriptAsync(new BatchedMigrationOptions
+        {
+            AssemblyPath = typeof(UnscriptableContext).Assembly.Location,
+            DbContextTypeName = nameof(UnscriptableContext)
+        });
+
+        Assert.False(result.Success);
+        Assert.StartsWith("Could not generate SQL for migration 20240101000001_DropIndexWithoutTable", result.ErrorMessage);
+    }
+
     private static MigrationScriptBuilder CreateScriptBuilder() => new(
         new DbContextLoader(NullLogger<DbContextLoader>.Instance),
         new MigrationBatcher(NullLogger<MigrationBatcher>.Instance),
@@ -169,4 +182,16 @@ public class Procedure : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder) =>
         migrationBuilder.Sql("CREATE PROCEDURE [ListOrders] AS SELECT * FROM [Orders]");
+}
+
+public class UnscriptableContext : DbContext
+{
+    protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) =>
+        optionsBuilder.UseSqlServer("Server=localhost;Database=Unscriptable;Trusted_Connection=true;");
+}
+
+[DbContext(typeof(UnscriptableContext)), Migration("20240101000001_DropIndexWithoutTable")]
+public class DropIndexWithoutTable : Migration
+{
+    protected override void Up(MigrationBuilder migrationBuilder) => migrationBuilder.DropIndex("IX_Orders_Code");
 }

@@ -724,9 +724,7 @@ public class MigrationScriptBuilder
         {
             _logger.LogWarning("Could not generate SQL for migration {MigrationId} (from: {FromId}): {Message}", 
                 migration.Id, fromMigrationId ?? "NULL", ex.Message);
-            var errorSql = $"        -- ERROR: Could not generate SQL for migration {migration.Id}: {ex.Message}" + Environment.NewLine;
-            _migrationSqlCache.TryAdd(cacheKey, errorSql);
-            return errorSql;
+            throw new InvalidOperationException($"Could not generate SQL for migration {migration.Id}: {ex.Message}", ex);
         }
     }
 
