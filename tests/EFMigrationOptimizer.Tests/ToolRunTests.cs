@@ -150,6 +150,7 @@ public class ToolRunTests
         var standalone = Batch(script, 3);
         Assert.Contains("-- Standalone Migration: 20240104000000_AddCustomerView", standalone);
         Assert.Contains("SET NOEXEC ON;", standalone);
+        Assert.Contains("IF @migrationWasSkipped = 0 AND @migrationError = 0", standalone);
         Assert.DoesNotContain("BEGIN TRY", standalone);
         Assert.Contains("WHERE MigrationId IN ('20240105000000_AddIndex')", Batch(script, 4));
     }

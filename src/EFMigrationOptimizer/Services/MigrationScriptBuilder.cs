@@ -492,7 +492,8 @@ public class MigrationScriptBuilder
             migrationsSql.AppendLine();
             
             // Re-enable execution if it was disabled
-            migrationsSql.AppendLine("-- Re-enable execution after migration");
+            migrationsSql.AppendLine("-- Re-enable execution after migration, keeping the error of its last batch");
+            migrationsSql.AppendLine("DECLARE @migrationError INT = @@ERROR;");
             migrationsSql.AppendLine("SET NOEXEC OFF;");
             migrationsSql.AppendLine();
             
@@ -506,8 +507,8 @@ public class MigrationScriptBuilder
             migrationsSql.AppendLine("END");
             migrationsSql.AppendLine();
             
-            // Only insert into history if migration wasn't skipped (wasn't already there)
-            migrationsSql.AppendLine("IF @migrationWasSkipped = 0");
+            // Only insert into history if migration wasn't skipped (wasn't already there) and didn't fail
+            migrationsSql.AppendLine("IF @migrationWasSkipped = 0 AND @migrationError = 0");
             migrationsSql.AppendLine("BEGIN");
             migrationsSql.AppendLine("    INSERT INTO [__EFMigrationsHistory] ([MigrationId], [ProductVersion])");
             
@@ -525,6 +526,8 @@ public class MigrationScriptBuilder
             batchCloseSqlBuilder.AppendLine($"    IF EXISTS (SELECT 1 FROM [__EFMigrationsHistory] WHERE [MigrationId] = N'{escapedId}')");
             batchCloseSqlBuilder.AppendLine("        SET @batchStatus = 'skipped (already applied)';");
             batchCloseSqlBuilder.AppendLine("END");
+            batchCloseSqlBuilder.AppendLine("IF @migrationError <> 0");
+            batchCloseSqlBuilder.AppendLine("    SET @batchStatus = 'failed';");
             batchCloseSqlBuilder.AppendLine($"PRINT 'Standalone migration batch {batch.Number} ' + @batchStatus + '.';");
             
             // Set batch result for standalone migration (without transaction wrapper)
