@@ -1187,8 +1187,7 @@ public class MigrationScriptBuilder
 
         // Check for variable scope issues
         var variablePattern = @"DECLARE\s+(@\w+)";
-        var variables = System.Text.RegularExpressions.Regex.Matches(script, variablePattern)
-            .Cast<System.Text.RegularExpressions.Match>()
+        var variables = Regex.Matches(script, variablePattern)
             .Select(m => m.Groups[1].Value)
             .ToList();
 
