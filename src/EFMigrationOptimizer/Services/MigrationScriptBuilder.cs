@@ -623,10 +623,10 @@ public class MigrationScriptBuilder
         // Determine the predecessor of the first remaining migration
         if (batchMigrations.Any())
         {
-            var firstMigrationInBatchWhere = allMigrationsSorted.FindIndex(m => m.Id == batchMigrations.First().Id);
-            if (firstMigrationInBatchWhere > 0)
+            var firstRemainingMigrationIndex = allMigrationsSorted.FindIndex(m => m.Id == batchMigrations.First().Id);
+            if (firstRemainingMigrationIndex > 0)
             {
-                previousBatchMigrationId = allMigrationsSorted[firstMigrationInBatchWhere - 1].Id;
+                previousBatchMigrationId = allMigrationsSorted[firstRemainingMigrationIndex - 1].Id;
             }
         }
         foreach (var migration in batchMigrations)
