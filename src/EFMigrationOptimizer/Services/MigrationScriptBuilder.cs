@@ -240,12 +240,6 @@ public class MigrationScriptBuilder
 
         script.AppendLine();
 
-        // Set up services for SQL generation
-        var serviceCollection = new ServiceCollection();
-        serviceCollection.AddLogging();
-        serviceCollection.AddDbContext<DbContext>(opts => 
-            opts.UseSqlServer("Server=localhost;Database=dummy;Trusted_Connection=true;"));
-
         // Get the required services for SQL generation
         var dependencies = context.GetService<MigrationsSqlGeneratorDependencies>();
         var preparer = context.GetService<ICommandBatchPreparer>();
